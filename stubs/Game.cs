@@ -132,7 +132,7 @@ public class Localization
 
 public class Talker
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Normal }
 }
 
 public class UserInfo

@@ -4,9 +4,9 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center, Right }
+    public enum TextAlignmentOptions { Center }
 
-    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextWrappingModes { Normal }
 
     public class TMP_FontAsset : Object { }
 

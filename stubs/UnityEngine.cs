@@ -61,7 +61,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => _active = value;
@@ -342,7 +341,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -355,7 +354,7 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize }
 
         public ScaleMode uiScaleMode;
         public float scaleFactor = 1f;

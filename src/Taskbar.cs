@@ -41,16 +41,18 @@ namespace OdinsNudge
             {
                 return false;
             }
-            // This process's main window, so no other program's button is touched.
-            IntPtr window = Process.GetCurrentProcess().MainWindowHandle;
-            if (window == IntPtr.Zero)
+            using (Process self = Process.GetCurrentProcess())
             {
-                return false;
+                // This process's main window, so no other program's button is touched.
+                if (self.MainWindowHandle == IntPtr.Zero)
+                {
+                    return false;
+                }
+                FlashInfo info = new FlashInfo { Window = self.MainWindowHandle, Flags = flags };
+                info.Size = (uint)Marshal.SizeOf(info);
+                FlashWindowEx(ref info);
+                return true;
             }
-            FlashInfo info = new FlashInfo { Window = window, Flags = flags };
-            info.Size = (uint)Marshal.SizeOf(info);
-            FlashWindowEx(ref info);
-            return true;
         }
     }
 }

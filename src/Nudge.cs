@@ -168,8 +168,8 @@ namespace OdinsNudge
         private void Back()
         {
             Taskbar.Stop();
-            // _knocked can be true with a zero Total only via the repeating raid knock, so the
-            // summary line still runs in that case.
+            // _knocked can be true with a zero Total only via the repeating raid or enemy knock, so
+            // the summary line still runs in that case.
             if (!_knocked && Total() == 0)
             {
                 Note("Back in Valheim. Nothing happened.");
